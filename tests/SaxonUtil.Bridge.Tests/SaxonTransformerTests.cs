@@ -31,7 +31,7 @@ namespace Soldemex.Xml.Tests
         /// <returns>The file's path.</returns>
         public static string Write(string fileName, string content)
         {
-            string path = Path.Combine(g_directory, fileName);
+            string path = PathOf(fileName);
             File.WriteAllText(path, content);
             return path;
         }
