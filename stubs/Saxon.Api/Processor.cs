@@ -2,7 +2,6 @@
 // handing the real work to .NET's own System.Xml.Xsl.XslCompiledTransform (XSLT 1.0).
 using System;
 using System.Xml;
-using System.Xml.XPath;
 using System.Xml.Xsl;
 
 namespace Saxon.Api
@@ -61,14 +60,14 @@ namespace Saxon.Api
     public class XsltCompiler
     {
         /// <summary>
-        /// Compiles the stylesheet at a URI; xsl:include and xsl:import resolve beside it.
+        /// Compiles the stylesheet at a URI; xsl:include and xsl:import resolve beside it, and document() may be called.
         /// </summary>
         /// <param name="uri">The stylesheet's URI.</param>
         /// <returns>The compiled stylesheet.</returns>
         public XsltExecutable Compile(Uri uri)
         {
             XslCompiledTransform transform = new XslCompiledTransform();
-            transform.Load(uri.AbsoluteUri, XsltSettings.Default, new XmlUrlResolver());
+            transform.Load(uri.AbsoluteUri, new XsltSettings(true, false), new XmlUrlResolver());
             return new XsltExecutable(transform);
         }
     }
@@ -115,23 +114,25 @@ namespace Saxon.Api
         public RecoveryPolicy RecoveryPolicy { get; set; }
 
         /// <summary>
-        /// Sets a stylesheet parameter, replacing a value set before under that name.
+        /// Sets a stylesheet parameter, replacing a value set before under that name, or clears it.
         /// </summary>
         /// <param name="name">The parameter's name.</param>
-        /// <param name="value">Its value.</param>
+        /// <param name="value">Its value, or null to clear it.</param>
         public void SetParameter(QName name, XdmValue value)
         {
             _arguments.RemoveParam(name.Name.Name, name.Name.Namespace);
-            _arguments.AddParam(name.Name.Name, name.Name.Namespace, value.Value);
+            if (value != null)
+                _arguments.AddParam(name.Name.Name, name.Name.Namespace, value.Value);
         }
 
         /// <summary>
         /// Runs the transformation, writes the result to the destination and flushes it.
+        /// document() reads the files it names.
         /// </summary>
         /// <param name="destination">Where the result goes.</param>
         public void Run(XmlDestination destination)
         {
-            _transform.Transform(InitialContextNode.Navigator, _arguments, destination.Writer);
+            _transform.Transform(InitialContextNode.Navigator, _arguments, destination.Writer, new XmlUrlResolver());
             destination.Writer.Flush();
         }
 
@@ -150,7 +151,7 @@ namespace Saxon.Api
         public WhitespacePolicy WhitespacePolicy { get; set; }
 
         /// <summary>
-        /// The base URI of the documents built.
+        /// The base URI of the documents built: relative references in them resolve against it.
         /// </summary>
         public Uri BaseUri { get; set; }
 
@@ -161,8 +162,28 @@ namespace Saxon.Api
         /// <returns>The document node.</returns>
         public XdmNode Build(XmlReader reader)
         {
-            XmlSpace space = WhitespacePolicy == WhitespacePolicy.PreserveAll ? XmlSpace.Preserve : XmlSpace.Default;
-            return new XdmNode(new XPathDocument(reader, space).CreateNavigator());
+            BasedDocument document = new BasedDocument(BaseUri);
+            document.PreserveWhitespace = WhitespacePolicy == WhitespacePolicy.PreserveAll;
+            document.Load(reader);
+            return new XdmNode(document.CreateNavigator());
+        }
+
+        /// <summary>
+        /// A document whose nodes all have the builder's base URI.
+        /// </summary>
+        private class BasedDocument : XmlDocument
+        {
+            public BasedDocument(Uri baseUri)
+            {
+                _baseUri = baseUri == null ? string.Empty : baseUri.AbsoluteUri;
+            }
+
+            public override string BaseURI
+            {
+                get { return _baseUri; }
+            }
+
+            private readonly string _baseUri;
         }
     }
 }
