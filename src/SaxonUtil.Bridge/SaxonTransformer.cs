@@ -186,7 +186,7 @@ namespace Soldemex.Xml
         /// <returns>The XdmNode.</returns>
         public XdmNode LoadXdm(string xmlFile)
         {
-            _documentBuilder.BaseUri = MakeUri(new FileInfo(xmlFile).Directory);
+            _documentBuilder.BaseUri = MakeUri(new FileInfo(xmlFile));
             using (XmlTextReader reader = new XmlTextReader(new FileStream(xmlFile, FileMode.Open, FileAccess.Read)))
             {
                 reader.XmlResolver = null;
@@ -247,6 +247,8 @@ namespace Soldemex.Xml
                     transformer.Run(destination);
                 }
                 finally {
+                    foreach (KeyValuePair<string, XdmValue> pair in _transformParameters)
+                        transformer.SetParameter(new QName(new XmlQualifiedName(pair.Key)), null);
                     _transformParameters.Clear();
                 }
             }

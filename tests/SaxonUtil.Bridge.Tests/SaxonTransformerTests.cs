@@ -70,6 +70,14 @@ namespace Soldemex.Xml.Tests
             string result = _transformer.TransformFileToString(TestFiles.Write("fileToString.xml", TestFiles.Source), TestFiles.Write("fileToString.xsl", TestFiles.Stylesheet));
 
             Assert.Equal(TestFiles.Expected, result);
+
+            // A relative reference in the source resolves beside the source file.
+            TestFiles.Write("referred.xml", TestFiles.Source);
+            string follow = TestFiles.Write("follow.xsl",
+                "<xsl:stylesheet version='1.0' xmlns:xsl='http://www.w3.org/1999/XSL/Transform'>" +
+                "<xsl:template match='/'><xsl:copy-of select='document(ref/@href)'/></xsl:template></xsl:stylesheet>");
+
+            Assert.Equal(TestFiles.Source, _transformer.TransformFileToString(TestFiles.Write("referring.xml", "<ref href='referred.xml'/>"), follow));
         }
 
         [Fact]
@@ -104,6 +112,9 @@ namespace Soldemex.Xml.Tests
             // The compiled transformer is cached: setting the parameter again replaces its value.
             _transformer.SetParameter("tag", XdmValue.MakeValue(2));
             Assert.Equal(TestFiles.Expected.Replace("none", "2"), _transformer.TransformStringToString(TestFiles.Source, stylesheet));
+
+            // Parameters hold for the next transform only, on the cached transformer too.
+            Assert.Equal(TestFiles.Expected, _transformer.TransformStringToString(TestFiles.Source, stylesheet));
         }
 
         [Fact]
