@@ -113,7 +113,7 @@ namespace Soldemex.Xml
         {
             string sourceXmlFile = new string((sbyte*)sourceXmlFile_proxy, 0, sourceXmlFile_length_proxy, UTF8);
 
-            string xsltFileName = new string((sbyte*)xsltFileName_proxy, 0, xsltFileName_length_proxy, UTF8); ;
+            string xsltFileName = new string((sbyte*)xsltFileName_proxy, 0, xsltFileName_length_proxy, UTF8);
 
             int size;
 
@@ -178,7 +178,7 @@ namespace Soldemex.Xml
         {
             string sourceXml = new string((sbyte*)sourceXml_proxy, 0, sourceXml_length_proxy, UTF8);
 
-            string xsltFileName = new string((sbyte*)xsltFileName_proxy, 0, xsltFileName_length_proxy, UTF8); ;
+            string xsltFileName = new string((sbyte*)xsltFileName_proxy, 0, xsltFileName_length_proxy, UTF8);
 
             string destinationFile = new string((sbyte*)destinationFile_proxy, 0, destinationFile_length_proxy, UTF8);
 
