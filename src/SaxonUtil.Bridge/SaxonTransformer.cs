@@ -72,9 +72,7 @@ namespace Soldemex.Xml
 
             GCHandle handle = GCHandle.Alloc(transformer);
 
-            IntPtr transformerHandle = (IntPtr) handle;
-
-            return transformerHandle;
+            return (IntPtr) handle;
         }
 
         /// <summary>
