@@ -81,9 +81,9 @@ namespace Soldemex.Xml
         [NativeAPI.NativeAccessibleAttribute] 
         unsafe static public void EndTransform(IntPtr transformerHandle)
         {
-            GCHandle transformer = (GCHandle)transformerHandle;
+            GCHandle handle = (GCHandle)transformerHandle;
 
-            transformer.Free();
+            handle.Free();
         }
 
 
